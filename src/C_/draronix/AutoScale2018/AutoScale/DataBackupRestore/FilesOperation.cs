@@ -34,6 +34,7 @@ namespace DataBackupRestore
                                 _writer.Write(content);
                             }
                         }
+                        result = true;
                     }
                     catch
                     {
@@ -93,7 +94,7 @@ namespace DataBackupRestore
             string[] directionName = Directory.GetDirectories(sourceDirectory);
             foreach (string directionPath in directionName)
             {
-                string directionPathTemp = destDirectory + "\\" + directionPath.Substring(sourceDirectory.Length);
+                string directionPathTemp = destDirectory + Path.DirectorySeparatorChar + directionPath.Substring(sourceDirectory.Length);
                 copyDirectory(directionPath, directionPathTemp);
             }
         }
@@ -109,7 +110,7 @@ namespace DataBackupRestore
 
             foreach (string filePath in fileName)
             {
-                string filePathtemp = destDirectory + "\\" + filePath.Substring(sourceDirectory.Length);
+                string filePathtemp = destDirectory + Path.DirectorySeparatorChar + filePath.Substring(sourceDirectory.Length);
 
                 if (File.Exists(filePathtemp))
                 {
