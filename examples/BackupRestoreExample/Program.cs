@@ -1,0 +1,97 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.IO;
+using System.Linq;
+using DataBackupRestore;
+
+namespace BackupRestoreExample
+{
+    /// <summary>
+    /// 示例：像 AutoScale.exe 那样调用本库，一个命令做一件事并打印结果
+    /// </summary>
+    public class Program
+    {
+        public static void Main(string[] args)
+        {
+            DB.DBIP = new AppConfig().GetAppConfigValue("DBIP");
+            B_PCDataBackRestore backRestore = new B_PCDataBackRestore();
+            switch (args.Length > 0 ? args[0] + " " + args.Length : string.Empty)
+            {
+                case "list 1":
+                    Print(backRestore.GetSysDataBase());
+                    return;
+                case "restore 4":
+                    Console.WriteLine(backRestore.DataBaseRestore(args[1], args[2], Folder(args[3])));
+                    return;
+                case "config 2":
+                    Config(backRestore, args[1]);
+                    return;
+                case "share 4":
+                    Console.WriteLine("[" + backRestore.CheckNetworkMapping(args[1], args[2], args[3]) + "]");
+                    return;
+                case "links 3":
+                    DataTable servers = new DataTable();
+                    servers.Columns.Add("ServerName");
+                    servers.Columns.Add("ServerIP");
+                    servers.Rows.Add(args[1], args[2]);
+                    Console.WriteLine(backRestore.UpdateDBLinkServer(servers));
+                    Print(backRestore.GetDBLinkServers());
+                    return;
+                case "copy 3":
+                    FilesOperation.copyDirectory(args[1], args[2]);
+                    Console.WriteLine("copied");
+                    return;
+                case "save 4":
+                    Console.WriteLine(new FilesOperation().SaveFile(Folder(args[1]), args[2], args[3]));
+                    return;
+            }
+            if (args.Length > 2 && args[0] == "backup")
+            {
+                Console.WriteLine(backRestore.DataBaseBackup(new ArrayList(args.Skip(2).ToArray()), Folder(args[1]), DateTime.Now));
+                return;
+            }
+            Console.WriteLine("commands: list | backup FOLDER DB... | restore BAK NAME FOLDER | config BACKUPFOLDER | share ROOT USER PWD | links NAME IP | copy SRC DST | save FOLDER FILE TEXT");
+        }
+
+        /// <summary>
+        /// 备份配置：表不存在则创建；第一次添加，之后修改该行
+        /// </summary>
+        private static void Config(B_PCDataBackRestore backRestore, string backupPath)
+        {
+            if (!backRestore.isExistDBBackupConfig())
+            {
+                backRestore.CreateDBConfigTable();
+            }
+            DataTable config = backRestore.GetDBBackupConfig();
+            DBAutoBackupConfigModel model = new DBAutoBackupConfigModel { AutoBackup = true, ScaleType = "PC", BackupTime = "00:00:00", BackupPath = backupPath, DeleteFileWeeks = 1 };
+            if (config.Rows.Count == 0)
+            {
+                backRestore.AddDBBackupConfig(model);
+            }
+            else
+            {
+                model.id = (int)config.Rows[0]["id"];
+                backRestore.UptDBBackupConfig(model);
+            }
+            Print(backRestore.GetDBBackupConfig());
+        }
+
+        /// <summary>
+        /// 本库把文件名直接接在文件夹后，文件夹须以分隔符结尾
+        /// </summary>
+        private static string Folder(string path)
+        {
+            return path.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
+        }
+
+        private static void Print(DataTable table)
+        {
+            Console.WriteLine(string.Join("\t", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
+            foreach (DataRow row in table.Rows)
+            {
+                Console.WriteLine(string.Join("\t", row.ItemArray));
+            }
+        }
+    }
+}
