@@ -504,7 +504,7 @@ namespace SqlServerStandIn
             private object Set(Match m)
             {
                 List<object> values = Values(m.Groups[2].Value);
-                Value(m.Groups[1].Value);
+                Value(m.Groups[1].Value);    // 未声明的变量报错
                 _vars[m.Groups[1].Value] = values.Count == 1 ? values[0] : string.Concat(values);
                 return null;
             }
