@@ -16,21 +16,21 @@ namespace BackupRestoreExample
         {
             DB.DBIP = new AppConfig().GetAppConfigValue("DBIP");
             B_PCDataBackRestore backRestore = new B_PCDataBackRestore();
-            switch (args.Length > 0 ? args[0] + " " + args.Length : string.Empty)
+            switch (args.Length > 0 ? args[0] : string.Empty)
             {
-                case "list 1":
+                case "list" when args.Length == 1:
                     Print(backRestore.GetSysDataBase());
                     return;
-                case "restore 4":
+                case "restore" when args.Length == 4:
                     Console.WriteLine(backRestore.DataBaseRestore(args[1], args[2], Folder(args[3])));
                     return;
-                case "config 2":
+                case "config" when args.Length == 2:
                     Config(backRestore, args[1]);
                     return;
-                case "share 4":
+                case "share" when args.Length == 4:
                     Console.WriteLine("[" + backRestore.CheckNetworkMapping(args[1], args[2], args[3]) + "]");
                     return;
-                case "links 3":
+                case "links" when args.Length == 3:
                     DataTable servers = new DataTable();
                     servers.Columns.Add("ServerName");
                     servers.Columns.Add("ServerIP");
@@ -38,18 +38,16 @@ namespace BackupRestoreExample
                     Console.WriteLine(backRestore.UpdateDBLinkServer(servers));
                     Print(backRestore.GetDBLinkServers());
                     return;
-                case "copy 3":
+                case "copy" when args.Length == 3:
                     FilesOperation.copyDirectory(args[1], args[2]);
                     Console.WriteLine("copied");
                     return;
-                case "save 4":
+                case "save" when args.Length == 4:
                     Console.WriteLine(new FilesOperation().SaveFile(Folder(args[1]), args[2], args[3]));
                     return;
-            }
-            if (args.Length > 2 && args[0] == "backup")
-            {
-                Console.WriteLine(backRestore.DataBaseBackup(new ArrayList(args.Skip(2).ToArray()), Folder(args[1]), DateTime.Now));
-                return;
+                case "backup" when args.Length > 2:
+                    Console.WriteLine(backRestore.DataBaseBackup(new ArrayList(args.Skip(2).ToArray()), Folder(args[1]), DateTime.Now));
+                    return;
             }
             Console.WriteLine("commands: list | backup FOLDER DB... | restore BAK NAME FOLDER | config BACKUPFOLDER | share ROOT USER PWD | links NAME IP | copy SRC DST | save FOLDER FILE TEXT");
         }

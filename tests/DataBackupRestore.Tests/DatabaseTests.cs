@@ -91,8 +91,9 @@ namespace DataBackupRestore.Tests
         public void DataBaseRestoreFromAMissingFileFailsAndLogs()
         {
             Assert.False(_backRestore.DataBaseRestore(_folder + "none.BAK", "DB1", _folder));
-            Assert.Contains("数据库【DB1】还原失败", SystemLog());
-            Assert.Contains("none.BAK", SystemLog());
+            string log = SystemLog();
+            Assert.Contains("数据库【DB1】还原失败", log);
+            Assert.Contains("none.BAK", log);
         }
 
         [Fact]
@@ -161,8 +162,9 @@ namespace DataBackupRestore.Tests
         {
             _server.Stop();
             Assert.False(_backRestore.DataBaseBackup(new ArrayList { "DB1" }, _folder, DateTime.Now));
-            Assert.Contains("数据库备份失败", SystemLog());
-            Assert.Contains("DataBaseBackup", SystemLog());
+            string log = SystemLog();
+            Assert.Contains("数据库备份失败", log);
+            Assert.Contains("DataBaseBackup", log);
         }
     }
 }
