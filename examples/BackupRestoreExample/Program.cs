@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Data;
-using System.IO;
 using System.Linq;
 using DataBackupRestore;
 
@@ -22,7 +21,7 @@ namespace BackupRestoreExample
                     Print(backRestore.GetSysDataBase());
                     return;
                 case "restore" when args.Length == 4:
-                    Console.WriteLine(backRestore.DataBaseRestore(args[1], args[2], Folder(args[3])));
+                    Console.WriteLine(backRestore.DataBaseRestore(args[1], args[2], args[3]));
                     return;
                 case "config" when args.Length == 2:
                     Config(backRestore, args[1]);
@@ -43,10 +42,10 @@ namespace BackupRestoreExample
                     Console.WriteLine("copied");
                     return;
                 case "save" when args.Length == 4:
-                    Console.WriteLine(new FilesOperation().SaveFile(Folder(args[1]), args[2], args[3]));
+                    Console.WriteLine(new FilesOperation().SaveFile(args[1], args[2], args[3]));
                     return;
                 case "backup" when args.Length > 2:
-                    Console.WriteLine(backRestore.DataBaseBackup(new ArrayList(args.Skip(2).ToArray()), Folder(args[1]), DateTime.Now));
+                    Console.WriteLine(backRestore.DataBaseBackup(new ArrayList(args.Skip(2).ToArray()), args[1], DateTime.Now));
                     return;
             }
             Console.WriteLine("commands: list | backup FOLDER DB... | restore BAK NAME FOLDER | config BACKUPFOLDER | share ROOT USER PWD | links NAME IP | copy SRC DST | save FOLDER FILE TEXT");
@@ -73,14 +72,6 @@ namespace BackupRestoreExample
                 backRestore.UptDBBackupConfig(model);
             }
             Print(backRestore.GetDBBackupConfig());
-        }
-
-        /// <summary>
-        /// 本库把文件名直接接在文件夹后，文件夹须以分隔符结尾
-        /// </summary>
-        private static string Folder(string path)
-        {
-            return path.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
         }
 
         private static void Print(DataTable table)

@@ -27,6 +27,7 @@ namespace SqlServerStandIn
         private readonly Dictionary<string, string> _linkServers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, int> _pendingConfig = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, int> _config = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> _drives = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private long _tranId;
 
         public static void Main(string[] args)
@@ -129,6 +130,7 @@ namespace SqlServerStandIn
                 Add(@"restore\s+database\s+" + V + @"\s+from\s+disk\s*=\s*" + V + @"\s+with\s+(?:\w+\s*,\s*)*move\s+" + V + @"\s+to\s+" + V + @"\s*,\s*move\s+" + V + @"\s+to\s+" + V, (s, m) => s.Restore(m));
                 Add(@"(?:exec\s+)?sp_configure\s+" + V + @"\s*,\s*" + V, (s, m) => s.Configure(m));
                 Add(@"reconfigure", (s, m) => s.Reconfigure());
+                Add(@"select\s+convert\(int,\s*value_in_use\)\s+from\s+sys\.configurations\s+where\s+name\s*=\s*" + V, (s, m) => s.ConfigValue(m));
                 Add(@"exec\s+(?:master\.\.)?xp_cmdshell\s+" + V, (s, m) => s.CmdShell(m));
                 Add(@"if\s+exists\s*\(\s*select\s+1\s+from\s+master\.dbo\.sysservers\s+where\s+srvname\s*=\s*" + V + @"\s*\)\s*begin\s+exec\s+sp_dropserver\s+" + V + @"\s*,\s*'droplogins'\s+end", (s, m) => s.DropLinkServer(m));
                 Add(@"exec\s+sp_addlinkedserver\s+" + V + @"\s*,\s*" + V + @"\s*,\s*" + V + @"\s*,\s*" + V, (s, m) => s.AddLinkServer(m));
@@ -544,7 +546,7 @@ namespace SqlServerStandIn
             }
 
             /// <summary>
-            /// 只执行 net use 的连接和删除，输出行同 Windows，空行为 NULL
+            /// 只执行 net use 的连接和删除，记下已连接的盘符，输出行同 Windows，空行为 NULL
             /// </summary>
             private object CmdShell(Match m)
             {
@@ -554,19 +556,29 @@ namespace SqlServerStandIn
                     throw new Exception("SQL Server blocked access to procedure 'sys.xp_cmdshell' because this component is turned off.");
                 }
                 string command = Text(m, 1);
-                Match use = Regex.Match(command, "^net use \\w: \"([^\"]*)\" \"([^\"]*)\" /user:\"([^\"]*)\"$", RegexOptions.IgnoreCase);
+                Match use = Regex.Match(command, "^net use (\\w:) \"([^\"]*)\" \"([^\"]*)\" /user:\"([^\"]*)\"$", RegexOptions.IgnoreCase);
+                Match delete = Regex.Match(command, @"^net use (\w:) /delete$", RegexOptions.IgnoreCase);
                 string[] lines;
-                if (use.Success && !Directory.Exists(use.Groups[1].Value))
+                if (use.Success && _server._drives.Contains(use.Groups[1].Value))
+                {
+                    lines = new[] { "System error 85 has occurred.", null, "The local device name is already in use.", null, null };
+                }
+                else if (use.Success && !Directory.Exists(use.Groups[2].Value))
                 {
                     lines = new[] { "System error 53 has occurred.", null, "The network path was not found.", null, null };
                 }
-                else if (use.Success && (use.Groups[3].Value != _server._shareUser || use.Groups[2].Value != _server._sharePwd))
+                else if (use.Success && (use.Groups[4].Value != _server._shareUser || use.Groups[3].Value != _server._sharePwd))
                 {
                     lines = new[] { "System error 1326 has occurred.", null, "The user name or password is incorrect.", null, null };
                 }
-                else if (use.Success || Regex.IsMatch(command, @"^net use \w: /delete$", RegexOptions.IgnoreCase))
+                else if (use.Success)
                 {
-                    lines = new[] { use.Success ? "The command completed successfully." : command.Substring(8, 2) + " was deleted successfully.", null };
+                    _server._drives.Add(use.Groups[1].Value);
+                    lines = new[] { "The command completed successfully.", null };
+                }
+                else if (delete.Success)
+                {
+                    lines = _server._drives.Remove(delete.Groups[1].Value) ? new[] { delete.Groups[1].Value + " was deleted successfully.", null } : new[] { "The network connection could not be found.", null, "More help is available by typing NET HELPMSG 2250.", null, null };
                 }
                 else
                 {
@@ -579,6 +591,15 @@ namespace SqlServerStandIn
                     output.Rows.Add((object)line ?? DBNull.Value);
                 }
                 return output;
+            }
+
+            private object ConfigValue(Match m)
+            {
+                int value;
+                DataTable config = new DataTable();
+                config.Columns.Add("value_in_use", typeof(int));
+                config.Rows.Add(_server._config.TryGetValue(Text(m, 1), out value) ? value : 0);
+                return config;
             }
 
             private object DropLinkServer(Match m)

@@ -63,7 +63,7 @@ namespace DataBackupRestore.Tests
         public void DataBaseBackupWritesABakFilePerDataBase()
         {
             DateTime time = new DateTime(2026, 12, 11, 8, 5, 9);
-            Assert.True(_backRestore.DataBaseBackup(new ArrayList { "DB1", "DB2" }, _folder, time));
+            Assert.True(_backRestore.DataBaseBackup(new ArrayList { "DB1", "DB2" }, _folder.TrimEnd(Path.DirectorySeparatorChar), time));
             Assert.True(File.Exists(_folder + "DB1_261211_080509.BAK"));
             Assert.True(File.Exists(_folder + "DB2_261211_080509.BAK"));
         }
@@ -71,7 +71,7 @@ namespace DataBackupRestore.Tests
         [Fact]
         public void DataBaseRestoreBringsBackTheTableAsAtTheBackup()
         {
-            string restorePath = _folder + "restore" + Path.DirectorySeparatorChar;
+            string restorePath = _folder + "restore";
             Directory.CreateDirectory(restorePath);
             _backRestore.CreateDBConfigTable();
             _backRestore.AddDBBackupConfig(Config("/backup/a"));
@@ -83,8 +83,8 @@ namespace DataBackupRestore.Tests
 
             Assert.True(_backRestore.DataBaseRestore(bak, "DB1", restorePath));
             Assert.Equal("/backup/a", _backRestore.GetDBBackupConfig().Rows[0]["BackupPath"]);
-            Assert.True(File.Exists(restorePath + "DB1_log.ldf"));
-            Assert.Equal(restorePath + "DB1.mdf", _backRestore.GetSysDataBase().Rows[0]["FileName"]);
+            Assert.True(File.Exists(Path.Combine(restorePath, "DB1_log.ldf")));
+            Assert.Equal(Path.Combine(restorePath, "DB1.mdf"), _backRestore.GetSysDataBase().Rows[0]["FileName"]);
         }
 
         [Fact]
@@ -127,6 +127,10 @@ namespace DataBackupRestore.Tests
             Assert.Equal("", _backRestore.CheckNetworkMapping(_folder, "backup", "secret"));
             Assert.Equal("53", _backRestore.CheckNetworkMapping(_folder + "none", "backup", "secret"));
             Assert.Equal("86", _backRestore.CheckNetworkMapping(_folder, "backup", "wrong"));
+            Assert.Throws<SqlException>(() => new DB().ExecuteNonQuery("exec master..xp_cmdshell 'net use Z: /delete'"));
+
+            new DB().ExecuteNonQuery("sp_configure 'xp_cmdshell', 1 RECONFIGURE exec master..xp_cmdshell 'net use Z: \"" + _folder + "\" \"secret\" /user:\"backup\"'");
+            Assert.Equal("System error 85 has occurred.", _backRestore.CheckNetworkMapping(_folder, "backup", "secret"));
         }
 
         [Fact]

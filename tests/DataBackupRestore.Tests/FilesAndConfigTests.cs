@@ -25,6 +25,7 @@ namespace DataBackupRestore.Tests
                 Assert.Equal("127.0.0.2", new AppConfig().GetAppConfigValue("DBIP"));
                 File.WriteAllText(autoScale, string.Format(config, "127.0.0.1,1433"));
                 Assert.Equal("127.0.0.1,1433", new AppConfig().GetAppConfigValue("DBIP"));
+                Assert.Equal("x", new AppConfig().GetAppConfigValue("Other"));
             }
             finally
             {
@@ -40,7 +41,7 @@ namespace DataBackupRestore.Tests
             try
             {
                 Assert.True(new FilesOperation().SaveFile(folder, "a.txt", "one"));
-                Assert.True(new FilesOperation().SaveFile(folder, "a.txt", "two"));
+                Assert.True(new FilesOperation().SaveFile(folder.TrimEnd(Path.DirectorySeparatorChar), "a.txt", "two"));
                 Assert.Equal("onetwo", File.ReadAllText(folder + "a.txt"));
             }
             finally

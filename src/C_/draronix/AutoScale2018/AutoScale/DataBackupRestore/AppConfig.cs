@@ -24,11 +24,11 @@ namespace DataBackupRestore
             {
                 if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "AutoScale.exe.config"))
                 {
-                    _returnValue = GetConfigValue("AutoScale.exe.config");
+                    _returnValue = GetConfigValue("AutoScale.exe.config", key);
                 }
                 else if (File.Exists(AppDomain.CurrentDomain.BaseDirectory + "AutoWeighingSystem.exe.config"))
                 {
-                    _returnValue = GetConfigValue("AutoWeighingSystem.exe.config");
+                    _returnValue = GetConfigValue("AutoWeighingSystem.exe.config", key);
                 }
                 else
                 {
@@ -48,7 +48,7 @@ namespace DataBackupRestore
         /// 读取配置文件中的指定的值
         /// </summary>
         /// <returns>返回具体值</returns>
-        public string GetConfigValue(string AppConfigName)
+        public string GetConfigValue(string AppConfigName, string key = "DBIP")
         {
             #region 读取配置文件
             string _returnValue = string.Empty;
@@ -73,7 +73,7 @@ namespace DataBackupRestore
                     XmlElement keyele = (XmlElement)knode;
                     switch (keyele.GetAttribute("key").ToString())
                     {
-                        case "DBIP":
+                        case string name when name == key:
                             _returnValue = keyele.GetAttribute("value").ToString();
                             break;
                         default:

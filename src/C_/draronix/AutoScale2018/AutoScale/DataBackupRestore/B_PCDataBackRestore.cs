@@ -54,7 +54,7 @@ namespace DataBackupRestore
                 foreach (string DBName in DataBaseNameList)
                 {
                     cmdText.Clear();
-                    backupname = BackupPath + DBName + "_" + dTime.ToString("yyMMdd") + "_" + dTime.ToString("HHmmss") + ".BAK";
+                    backupname = System.IO.Path.Combine(BackupPath, DBName + "_" + dTime.ToString("yyMMdd") + "_" + dTime.ToString("HHmmss") + ".BAK");
                     
                     cmdText.AppendLine("  BACKUP DATABASE @DBName TO DISK = @backupname ");
                     SqlParameter[] parameters = 
@@ -118,9 +118,9 @@ namespace DataBackupRestore
                 {
                     CreateParameter("@dataBaseName", dataBaseName),
                     CreateParameter("@bakFile", bakFile),
-                    CreateParameter("@dataFile", restorePath + string.Format("{0}.mdf", dataBaseName)),
+                    CreateParameter("@dataFile", System.IO.Path.Combine(restorePath, string.Format("{0}.mdf", dataBaseName))),
                     CreateParameter("@logName", string.Format("{0}_log", dataBaseName)),
-                    CreateParameter("@logFile", restorePath + string.Format("{0}_log.ldf", dataBaseName))
+                    CreateParameter("@logFile", System.IO.Path.Combine(restorePath, string.Format("{0}_log.ldf", dataBaseName)))
                 };
                 new DB().ExecuteNonQuery(sql.ToString(), CommandType.Text, parameters);
 
@@ -261,17 +261,21 @@ namespace DataBackupRestore
         /// <param name="NetworkRootPath"></param>
         /// <param name="NetworkUserName"></param>
         /// <param name="NetworkPwd"></param>
-        /// <returns>  53  没找到网络路径     86或1326    用户名或密码不正确    其他 可连接到共享文件夹 </returns>
+        /// <returns>  53  没找到网络路径     86或1326    用户名或密码不正确    空 可连接到共享文件夹    其他 net use 的错误信息 </returns>
         public string CheckNetworkMapping(string NetworkRootPath, string NetworkUserName, string NetworkPwd)
         {
             
-            string result = string.Empty;// 53  没找到网络路径  86或1326   用户名或密码不正确    其他 可连接到共享文件
+            string result = string.Empty;// 53  没找到网络路径  86或1326   用户名或密码不正确    空 可连接到共享文件    其他 错误信息
+            int cmdShellInUse = 1;    //xp_cmdshell 原来的设置
             try
             {
                 StringBuilder sql = new StringBuilder();
                 sql.AppendLine(" sp_configure 'show advanced options', 1  ");
                 sql.AppendLine(" RECONFIGURE ");
                 new DB().ExecuteNonQuery(sql.ToString());
+                sql.Clear();
+                sql.AppendLine(" select convert(int, value_in_use) from sys.configurations where name = 'xp_cmdshell' ");
+                cmdShellInUse = Convert.ToInt32(new DB().ExecuteScalar(sql.ToString()));
                 sql.Clear();
                 sql.AppendLine(" sp_configure 'xp_cmdshell', 1 ");
                 sql.AppendLine(" RECONFIGURE ");
@@ -288,7 +292,7 @@ namespace DataBackupRestore
                 };
                 DataTable dt=new DB().ExecuteDataTable(sql.ToString(), CommandType.Text, parameters); 
 
-                if (dt.Rows.Count > 3)    //没截取到错误信息  则为链接成功
+                if (dt.Rows.Count > 3)    //截取到错误信息  则为链接失败
                 {
                     if (dt.Rows[0][0].ToString().Contains("53"))
                     {
@@ -297,6 +301,10 @@ namespace DataBackupRestore
                     else if (dt.Rows[0][0].ToString().Contains("86") || dt.Rows[0][0].ToString().Contains("1326"))
                     {
                         result = "86";
+                    }
+                    else    //其他错误（如盘符已被占用）
+                    {
+                        result = dt.Rows[0][0].ToString();
                     }
                 }
                 else   //如果连接没有出错则为正确 否则则错误信息
@@ -313,6 +321,13 @@ namespace DataBackupRestore
             catch
             {
                 throw;
+            }
+            finally
+            {
+                if (cmdShellInUse == 0)    //原来关闭的 xp_cmdshell 用完后再关闭
+                {
+                    new DB().ExecuteNonQuery(" sp_configure 'xp_cmdshell', 0 RECONFIGURE ");
+                }
             }
             
             return result;

@@ -27,7 +27,7 @@ namespace DataBackupRestore
                     try
                     {
                         CreateDirectory(path);
-                        using (FileStream _stream = new FileStream(path + fileName, FileMode.Append, FileAccess.Write))
+                        using (FileStream _stream = new FileStream(Path.Combine(path, fileName), FileMode.Append, FileAccess.Write))
                         {
                             using (StreamWriter _writer = new StreamWriter(_stream, Encoding.GetEncoding(encoding)))
                             {
