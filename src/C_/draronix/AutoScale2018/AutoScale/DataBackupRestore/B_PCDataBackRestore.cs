@@ -44,10 +44,8 @@ namespace DataBackupRestore
         public bool DataBaseBackup(System.Collections.ArrayList DataBaseNameList, string BackupPath, DateTime dTime)
         {
             bool result = false;
-            StringBuilder cmdText;
-            cmdText = new StringBuilder();
+            StringBuilder cmdText = new StringBuilder();
 
-            DateTime dToday = System.DateTime.Now;
             string backupname = string.Empty;
             try
             {
@@ -422,7 +420,6 @@ namespace DataBackupRestore
             bool result = false;
             try
             {
-                System.Collections.ArrayList SqlArrayList = new System.Collections.ArrayList(); //拼凑sql语句容器
                 StringBuilder sql = new StringBuilder();
                 
                 foreach (DataRow dr in dtDBLinkServers.Rows)
@@ -440,8 +437,7 @@ namespace DataBackupRestore
                     sql.AppendLine(" exec sp_addlinkedsrvlogin @serverName,'false',null,'sa','<DB_PASSWORD>' ");
                     sql.AppendLine(" exec master.dbo.sp_serveroption @server=@serverName, @optname=N'rpc', @optvalue=N'true'");
                     sql.AppendLine(" exec master.dbo.sp_serveroption @server=@serverName, @optname=N'rpc out', @optvalue=N'true'");
-                    
-                    SqlArrayList.Add(sql.ToString());
+
                     SqlParameter[] parameters = 
                     {
                         CreateParameter("@serverNameValue", dr["ServerName"].ToString()),
