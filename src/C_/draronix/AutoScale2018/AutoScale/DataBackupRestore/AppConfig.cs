@@ -71,10 +71,10 @@ namespace DataBackupRestore
                 {
                     //转换为xmlelement类型数据
                     XmlElement keyele = (XmlElement)knode;
-                    switch (keyele.GetAttribute("key").ToString())
+                    switch (keyele.GetAttribute("key"))
                     {
                         case string name when name == key:
-                            _returnValue = keyele.GetAttribute("value").ToString();
+                            _returnValue = keyele.GetAttribute("value");
                             break;
                         default:
                             break;
