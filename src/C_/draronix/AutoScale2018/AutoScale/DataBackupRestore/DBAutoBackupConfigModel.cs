@@ -102,11 +102,11 @@ namespace DataBackupRestore
         /// <summary>
         /// 保留文件时间周1，2，3，4
         /// </summary>		
-        private int _DeleteFileWeek;
+        private int _DeleteFileWeeks;
         public int DeleteFileWeeks
         {
-            get { return _DeleteFileWeek; }
-            set { _DeleteFileWeek = value; }
+            get { return _DeleteFileWeeks; }
+            set { _DeleteFileWeeks = value; }
         }
 
     }
