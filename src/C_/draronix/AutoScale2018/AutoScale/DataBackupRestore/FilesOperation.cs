@@ -91,11 +91,11 @@ namespace DataBackupRestore
             //file在此文件夹中执行
             copyFile(sourceDirectory, destDirectory);
             //dir在此文件夹中执行
-            string[] directionName = Directory.GetDirectories(sourceDirectory);
-            foreach (string directionPath in directionName)
+            string[] directoryPaths = Directory.GetDirectories(sourceDirectory);
+            foreach (string directoryPath in directoryPaths)
             {
-                string directionPathTemp = destDirectory + Path.DirectorySeparatorChar + directionPath.Substring(sourceDirectory.Length);
-                copyDirectory(directionPath, directionPathTemp);
+                string destDirectoryPath = destDirectory + Path.DirectorySeparatorChar + directoryPath.Substring(sourceDirectory.Length);
+                copyDirectory(directoryPath, destDirectoryPath);
             }
         }
 
@@ -106,19 +106,19 @@ namespace DataBackupRestore
         /// <param name="destDirectory"></param>
         public static void copyFile(string sourceDirectory, string destDirectory)
         {
-            string[] fileName = Directory.GetFiles(sourceDirectory);
+            string[] filePaths = Directory.GetFiles(sourceDirectory);
 
-            foreach (string filePath in fileName)
+            foreach (string filePath in filePaths)
             {
-                string filePathtemp = destDirectory + Path.DirectorySeparatorChar + filePath.Substring(sourceDirectory.Length);
+                string destFilePath = destDirectory + Path.DirectorySeparatorChar + filePath.Substring(sourceDirectory.Length);
 
-                if (File.Exists(filePathtemp))
+                if (File.Exists(destFilePath))
                 {
-                    File.Copy(filePath, filePathtemp, true);
+                    File.Copy(filePath, destFilePath, true);
                 }
                 else
                 {
-                    File.Copy(filePath, filePathtemp);
+                    File.Copy(filePath, destFilePath);
                 }
             }
         }         
