@@ -97,9 +97,10 @@ namespace SqlServerStandIn
         /// </summary>
         private class Session
         {
-            private const string V = @"(@\w+|N?'(?:[^']|'')*'|-?\d+|null)";
-            private const string VN = @"(?:@\w+|N?'(?:[^']|'')*'|-?\d+|null)";
-            private const string Args = @"(?:@\w+\s*=\s*)?" + VN + @"(?:\s*,\s*(?:@\w+\s*=\s*)?" + VN + ")*";
+            // 语句中的一个值：变量、字符串、数字或 null；ValueGroup 把它作为一组捕获
+            private const string ValueGroup = @"(@\w+|N?'(?:[^']|'')*'|-?\d+|null)";
+            private const string ValuePattern = @"(?:@\w+|N?'(?:[^']|'')*'|-?\d+|null)";
+            private const string Args = @"(?:@\w+\s*=\s*)?" + ValuePattern + @"(?:\s*,\s*(?:@\w+\s*=\s*)?" + ValuePattern + ")*";
             private const string Table = @"(?:\[?dbo\]?\.)?\[?(\w+)\]?";
             private static readonly List<Tuple<Regex, Func<Session, Match, object>>> Statements = new List<Tuple<Regex, Func<Session, Match, object>>>();
             private static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
@@ -125,23 +126,23 @@ namespace SqlServerStandIn
                 Add(@"use\s+\[?(\w+)\]?", (s, m) => s.Use(m.Groups[1].Value));
                 Add(@"declare\s+(\w+)\s+cursor\b.*?\bdeallocate\s+\1\b", (s, m) => null);    // 结束该库的其他会话：替身中没有
                 Add(@"declare\s+(@\w+\s+\w+(?:\(\d+\))?(?:\s*,\s*@\w+\s+\w+(?:\(\d+\))?)*)", (s, m) => s.Declare(m));
-                Add(@"set\s+(@\w+)\s*=\s*(" + VN + @"(?:\s*\+\s*" + VN + ")*)", (s, m) => s.Set(m));
-                Add(@"backup\s+database\s+" + V + @"\s+to\s+disk\s*=\s*" + V, (s, m) => s.Backup(m));
-                Add(@"restore\s+database\s+" + V + @"\s+from\s+disk\s*=\s*" + V + @"\s+with\s+(?:\w+\s*,\s*)*move\s+" + V + @"\s+to\s+" + V + @"\s*,\s*move\s+" + V + @"\s+to\s+" + V, (s, m) => s.Restore(m));
-                Add(@"(?:exec\s+)?sp_configure\s+" + V + @"\s*,\s*" + V, (s, m) => s.Configure(m));
+                Add(@"set\s+(@\w+)\s*=\s*(" + ValuePattern + @"(?:\s*\+\s*" + ValuePattern + ")*)", (s, m) => s.Set(m));
+                Add(@"backup\s+database\s+" + ValueGroup + @"\s+to\s+disk\s*=\s*" + ValueGroup, (s, m) => s.Backup(m));
+                Add(@"restore\s+database\s+" + ValueGroup + @"\s+from\s+disk\s*=\s*" + ValueGroup + @"\s+with\s+(?:\w+\s*,\s*)*move\s+" + ValueGroup + @"\s+to\s+" + ValueGroup + @"\s*,\s*move\s+" + ValueGroup + @"\s+to\s+" + ValueGroup, (s, m) => s.Restore(m));
+                Add(@"(?:exec\s+)?sp_configure\s+" + ValueGroup + @"\s*,\s*" + ValueGroup, (s, m) => s.Configure(m));
                 Add(@"reconfigure", (s, m) => s.Reconfigure());
-                Add(@"select\s+convert\(int,\s*value_in_use\)\s+from\s+sys\.configurations\s+where\s+name\s*=\s*" + V, (s, m) => s.ConfigValue(m));
-                Add(@"exec\s+(?:master\.\.)?xp_cmdshell\s+" + V, (s, m) => s.CmdShell(m));
-                Add(@"if\s+exists\s*\(\s*select\s+1\s+from\s+master\.dbo\.sysservers\s+where\s+srvname\s*=\s*" + V + @"\s*\)\s*begin\s+exec\s+sp_dropserver\s+" + V + @"\s*,\s*'droplogins'\s+end", (s, m) => s.DropLinkServer(m));
-                Add(@"exec\s+sp_addlinkedserver\s+" + V + @"\s*,\s*" + V + @"\s*,\s*" + V + @"\s*,\s*" + V, (s, m) => s.AddLinkServer(m));
+                Add(@"select\s+convert\(int,\s*value_in_use\)\s+from\s+sys\.configurations\s+where\s+name\s*=\s*" + ValueGroup, (s, m) => s.ConfigValue(m));
+                Add(@"exec\s+(?:master\.\.)?xp_cmdshell\s+" + ValueGroup, (s, m) => s.CmdShell(m));
+                Add(@"if\s+exists\s*\(\s*select\s+1\s+from\s+master\.dbo\.sysservers\s+where\s+srvname\s*=\s*" + ValueGroup + @"\s*\)\s*begin\s+exec\s+sp_dropserver\s+" + ValueGroup + @"\s*,\s*'droplogins'\s+end", (s, m) => s.DropLinkServer(m));
+                Add(@"exec\s+sp_addlinkedserver\s+" + ValueGroup + @"\s*,\s*" + ValueGroup + @"\s*,\s*" + ValueGroup + @"\s*,\s*" + ValueGroup, (s, m) => s.AddLinkServer(m));
                 Add(@"exec\s+(?:master\.dbo\.)?(?:sp_addlinkedsrvlogin|sp_serveroption)\s+" + Args, (s, m) => null);    // 登录映射和选项：替身中无人读取
                 Add(@"select\s+name\s+ServerName\s*,\s*data_source\s+ServerIP\s+from\s+sys\.servers\s+where\s+server_id\s*>\s*0", (s, m) => s.LinkServers());
                 Add(@"select\s+name\s+DBName\s*,\s*\[filename\]\s+\[FileName\]\s+from\s+master\.dbo\.sysdatabases\s+where\s+name\s+not\s+in\s*\(([^)]*)\)\s*order\s+by\s+name", (s, m) => s.DataBases(m));
-                Add(@"select\s+count\(1\)\s+(\w+)\s+from\s+sysobjects\s+where\s+name\s*=\s*" + V, (s, m) => s.CountTable(m));
+                Add(@"select\s+count\(1\)\s+(\w+)\s+from\s+sysobjects\s+where\s+name\s*=\s*" + ValueGroup, (s, m) => s.CountTable(m));
                 Add(@"create\s+table\s+" + Table + @"\s*\(((?:\s*\[\w+\]\s+\[\w+\](?:\(\d+\))?(?:\s+identity\(\d+,\d+\))?\s+(?:not\s+)?null\s*,)+)\s*(?:constraint\s+\[\w+\]\s+primary\s+key\s+clustered\s*\(\s*\[\w+\]\s+asc\s*\)\s*(?:with\s*\([^)]*\)\s*)?(?:on\s+\[primary\]\s*)?)?\)(?:\s*on\s+\[primary\])?", (s, m) => s.CreateTable(m));
                 Add(@"select\s+(\[?\w+\]?(?:\s*,\s*\[?\w+\]?)*)\s+from\s+" + Table, (s, m) => s.Select(m));
-                Add(@"insert\s+into\s+" + Table + @"\s*\(([^)]*)\)\s*values\s*\(\s*(" + VN + @"(?:\s*,\s*" + VN + @")*)\s*\)", (s, m) => s.Insert(m));
-                Add(@"update\s+" + Table + @"\s+set\s+(\[?\w+\]?\s*=\s*" + VN + @"(?:\s*,\s*\[?\w+\]?\s*=\s*" + VN + @")*)\s+where\s+\[?(\w+)\]?\s*=\s*" + V, (s, m) => s.Update(m));
+                Add(@"insert\s+into\s+" + Table + @"\s*\(([^)]*)\)\s*values\s*\(\s*(" + ValuePattern + @"(?:\s*,\s*" + ValuePattern + @")*)\s*\)", (s, m) => s.Insert(m));
+                Add(@"update\s+" + Table + @"\s+set\s+(\[?\w+\]?\s*=\s*" + ValuePattern + @"(?:\s*,\s*\[?\w+\]?\s*=\s*" + ValuePattern + @")*)\s+where\s+\[?(\w+)\]?\s*=\s*" + ValueGroup, (s, m) => s.Update(m));
             }
 
             public Session(SqlServer server, TcpClient client)
@@ -246,10 +247,10 @@ namespace SqlServerStandIn
                         {
                             _loginDb = _db = Encoding.Unicode.GetString(message, BitConverter.ToUInt16(message, 68), length * 2);
                         }
-                        Token(0xE3, new byte[] { 1 }, B(_db), B("master"));
+                        Token(0xE3, new byte[] { 1 }, BVarChar(_db), BVarChar("master"));
                         Token(0xE3, new byte[] { 7, 5, 0x09, 0x04, 0xD0, 0x00, 0x34, 0 });
-                        Token(0xE3, new byte[] { 4 }, B("4096"), B("4096"));
-                        Token(0xAD, new byte[] { 1, 0x74, 0, 0, 4 }, B("Microsoft SQL Server"), new byte[] { 13, 0, 0, 0 });
+                        Token(0xE3, new byte[] { 4 }, BVarChar("4096"), BVarChar("4096"));
+                        Token(0xAD, new byte[] { 1, 0x74, 0, 0, 4 }, BVarChar("Microsoft SQL Server"), new byte[] { 13, 0, 0, 0 });
                         Done(0, 0, 0);
                         return;
                 }
@@ -277,7 +278,7 @@ namespace SqlServerStandIn
                 }
                 catch (Exception ex)
                 {
-                    Token(0xAA, BitConverter.GetBytes(50000), new byte[] { 1, 16 }, BitConverter.GetBytes((ushort)ex.Message.Length), Encoding.Unicode.GetBytes(ex.Message), B("StandIn"), B(""), BitConverter.GetBytes(1));
+                    Token(0xAA, BitConverter.GetBytes(50000), new byte[] { 1, 16 }, BitConverter.GetBytes((ushort)ex.Message.Length), Encoding.Unicode.GetBytes(ex.Message), BVarChar("StandIn"), BVarChar(""), BitConverter.GetBytes(1));
                     Done(2, 0, 0);
                 }
             }
@@ -365,7 +366,10 @@ namespace SqlServerStandIn
                 }
             }
 
-            private static byte[] B(string value)
+            /// <summary>
+            /// TDS 的 B_VARCHAR：一字节长度加 UTF-16 字符
+            /// </summary>
+            private static byte[] BVarChar(string value)
             {
                 return new[] { (byte)value.Length }.Concat(Encoding.Unicode.GetBytes(value)).ToArray();
             }
@@ -391,7 +395,7 @@ namespace SqlServerStandIn
                     _out.Write((ushort)1);
                     Type type = column.DataType;
                     _out.Write(type == typeof(int) ? new byte[] { 0x26, 4 } : type == typeof(bool) ? new byte[] { 0x68, 1 } : type == typeof(DateTime) ? new byte[] { 0x6F, 8 } : new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
-                    _out.Write(B(column.ColumnName));
+                    _out.Write(BVarChar(column.ColumnName));
                 }
                 foreach (DataRow row in table.Rows)
                 {
@@ -484,7 +488,7 @@ namespace SqlServerStandIn
 
             private List<object> Values(string list)
             {
-                return Regex.Matches(list, VN, RegexOptions.IgnoreCase).Cast<Match>().Select(v => Value(v.Value)).ToList();
+                return Regex.Matches(list, ValuePattern, RegexOptions.IgnoreCase).Cast<Match>().Select(v => Value(v.Value)).ToList();
             }
 
             private object Use(string db)
@@ -755,7 +759,7 @@ namespace SqlServerStandIn
                 DataColumn key = table.Columns[m.Groups[3].Value];
                 object keyValue = ToColumn(key, Value(m.Groups[4].Value));
                 List<DataRow> rows = table.Rows.Cast<DataRow>().Where(r => r[key].Equals(keyValue)).ToList();
-                foreach (Match set in Regex.Matches(m.Groups[2].Value, @"\[?(\w+)\]?\s*=\s*(" + VN + ")", RegexOptions.IgnoreCase))
+                foreach (Match set in Regex.Matches(m.Groups[2].Value, @"\[?(\w+)\]?\s*=\s*(" + ValuePattern + ")", RegexOptions.IgnoreCase))
                 {
                     DataColumn column = table.Columns[set.Groups[1].Value];
                     foreach (DataRow row in rows)
